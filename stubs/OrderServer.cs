@@ -79,7 +79,7 @@ namespace OrderServerStub {
             object reply;
             try {
                 Dictionary<string, object> req = json.DeserializeObject(body.Length == 0 ? "{}" : Encoding.UTF8.GetString(body)) as Dictionary<string, object>;
-                lock (sessions) reply = new Dictionary<string, object> { { "data", Handle(first[0], new Uri("http://127.0.0.1" + first[1]), auth ?? "", req ?? new Dictionary<string, object>()) } };
+                lock (this) reply = new Dictionary<string, object> { { "data", Handle(first[0], new Uri("http://127.0.0.1" + first[1]), auth ?? "", req ?? new Dictionary<string, object>()) } };
             } catch (ApiError e) {
                 status = e.Status; reply = new Dictionary<string, object> { { "message", e.Message } };
             } catch (Exception e) {

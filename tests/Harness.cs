@@ -44,7 +44,12 @@ public abstract class Harness : IDisposable {
         try { Directory.Delete(Root, true); } catch { }
     }
     static void Clean() { foreach (string f in new[] { "config.json", "state.json", "watcher.log" }) File.Delete(Path.Combine(Dir, f)); }
-    void Quit() { if (Form != null && !Form.IsDisposed) { Set("reallyQuit", true); Form.Close(); } }
+    void Quit() {
+        if (Form == null || Form.IsDisposed) return;
+        Get<System.Windows.Forms.Timer>("clockTimer").Stop();
+        Set("reallyQuit", true);
+        Form.Close();
+    }
 
     // Writes config.json (pointing at the server, with today's update prompt already answered) and starts.
     protected void Open(params object[] settings) { WriteConfig(settings); Reopen(); }
@@ -56,8 +61,11 @@ public abstract class Harness : IDisposable {
     }
     protected void Reopen() {
         Quit();
-        Form = new MainForm();
-        Form.Show();
+        // The server answers nothing until the window exists, as at a real start against a remote server.
+        lock (server) {
+            Form = new MainForm();
+            Form.Show();
+        }
         Pump(() => false, 200);
     }
 
