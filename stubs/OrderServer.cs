@@ -1,8 +1,8 @@
 // Stand-in for the studio's order server, which cannot be had here. A small HTTP/1.1 program on
 // 127.0.0.1 that answers the calls OrderFolderWatcher makes. It reads requests off a TcpListener, since
 // Mono's HttpListener refuses (411) the bodyless POSTs that Mono's HttpWebRequest sends without a
-// Content-Length (device-token, logout). Studios (owner phone and e-mail,
-// photographers, orders) and the version come from a JSON data file, read again on each request;
+// Content-Length (device-token, logout). It answers one request at a time. Studios (owner phone and
+// e-mail, photographers, orders) and the version come from a JSON data file, read again on each request;
 // verification codes and tokens live in memory. Nothing sends SMS or mail: a code is returned as devCode.
 // Usage: mono OrderServer.exe <port> <data.json>
 using System;
