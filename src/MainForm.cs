@@ -1074,7 +1074,7 @@ namespace OrderFolderWatcher {
             try { if (!Directory.Exists(RootDir)) { Directory.CreateDirectory(RootDir); AppendLog("已创建根目录：" + RootDir); } }
             catch (Exception ex) { AppendLog("无法创建根目录：" + ex.Message); }
             // 启动前实测根目录可写（安全软件常静默拦截导致看似成功实则失败）
-            try { string tp = Path.Combine(RootDir, ".wtest"); Directory.CreateDirectory(tp); Directory.Delete(tp); }
+            try { if (!Path.IsPathRooted(RootDir)) throw new Exception("不是完整路径"); string tp = Path.Combine(RootDir, ".wtest"); Directory.CreateDirectory(tp); Directory.Delete(tp); }
             catch (Exception ex) {
                 AppendLog("存档目录写入测试失败：" + ex.Message);
                 MessageBox.Show(this, "存档目录无法写入：\r\n" + RootDir + "\r\n\r\n" + ex.Message +
@@ -1104,14 +1104,14 @@ namespace OrderFolderWatcher {
         /// <summary>
         /// The first poll runs immediately on start. Afterwards the interval is re-read from config
         /// on every pass, so a new value from the interval dialog applies from the next sleep
-        /// without a restart. The running flag is checked again after the sleep, so Stop does not
-        /// trigger one more poll.
+        /// without a restart. The running flag and the worker field are checked again after the
+        /// sleep, so Stop does not trigger one more poll, and a worker replaced by a later Start ends.
         /// </summary>
         void WorkerLoop() {
             Tick();
             while (running) {
                 Thread.Sleep(PollInterval * 1000);
-                if (!running) return;
+                if (!running || worker != Thread.CurrentThread) return;
                 Tick();
             }
         }
@@ -1183,6 +1183,8 @@ namespace OrderFolderWatcher {
             int n; return int.TryParse(Str(config, "todayNew"), out n) ? n : 0;
         }
         void BumpTodayNew() {
+            // Runs on the UI thread, which also writes and saves config.
+            if (InvokeRequired) { try { Invoke((Action)BumpTodayNew); } catch { } return; }
             string today = DateTime.Now.ToString("yyyy-MM-dd");
             // Starts a new day's count before incrementing, so yesterday's total is never carried
             // over.

@@ -90,14 +90,19 @@ public class JobTests : Harness {
 
     [Fact]
     public void StopEndsTheWorkerAndSwapsTheButtons() {
-        Open();
+        Open("pollInterval", 5);
         Login();
         Call("Start");
         Assert.False(Get<FlatButton>("btnStart").Enabled);
+        Assert.True(Pump(() => Get<Label>("lblStatTotal").Text == "2"));
+        Thread old = Get<Thread>("worker");
         Call("Stop");
         Assert.Null(Get<Thread>("worker"));
         Assert.True(Get<FlatButton>("btnStart").Enabled);
         Assert.False(Get<FlatButton>("btnStop").Enabled);
+        // Started again while the stopped worker sleeps: that worker ends when it wakes.
+        Call("Start");
+        Assert.True(Pump(() => !old.IsAlive));
     }
 
     [Fact]
