@@ -24,7 +24,7 @@ namespace OrderFolderWatcher {
         const int COLLAPSED_CLIENT_H = 452;        // 运行日志收起量
 
         const int LOG_TOP = 360;
-        const int BOTTOM_BAR = 34;
+        const int ICON_BUTTON_H = 34;
         const string BLOCKED_MSG = "账号正在其他设备登录，等待重试";
 
         // 面板与控件（登录态）
@@ -301,7 +301,7 @@ namespace OrderFolderWatcher {
             return b;
         }
         FlatButton MakeIconButton(Control parent, int x, int y, string text, EventHandler onClick) {
-            FlatButton b = new FlatButton { Text = text, Location = new Point(Ui.P(x), Ui.P(y)), Size = new Size(Ui.P(40), Ui.P(BOTTOM_BAR)), Radius = Ui.P(12), Font = new Font("微软雅黑", 12F), BackColor = Color.Transparent };
+            FlatButton b = new FlatButton { Text = text, Location = new Point(Ui.P(x), Ui.P(y)), Size = new Size(Ui.P(40), Ui.P(ICON_BUTTON_H)), Radius = Ui.P(12), Font = new Font("微软雅黑", 12F), BackColor = Color.Transparent };
             b.Click += onClick;
             ghostBtns.Add(b);
             parent.Controls.Add(b);
@@ -314,16 +314,16 @@ namespace OrderFolderWatcher {
             return b;
         }
         InputHost MakeInput(Control parent, int x, int y, int w, int h, string text, int maxLen) {
-            InputHost h1 = new InputHost { Location = new Point(Ui.P(x), Ui.P(y)), Size = new Size(Ui.P(w), Ui.P(h)), Radius = Ui.P(12), BackColor = Color.Transparent };
+            InputHost host = new InputHost { Location = new Point(Ui.P(x), Ui.P(y)), Size = new Size(Ui.P(w), Ui.P(h)), Radius = Ui.P(12), BackColor = Color.Transparent };
             // The text box is centred vertically, assuming a text height of about 18 px, with 12
             // px side padding.
             TextBox t = new TextBox { BorderStyle = BorderStyle.None, Font = new Font("微软雅黑", 10F), Location = new Point(Ui.P(12), (Ui.P(h) - Ui.P(18)) / 2), Width = Ui.P(w) - Ui.P(24), Text = text };
             if (maxLen > 0) t.MaxLength = maxLen;
-            h1.Inner = t;
-            h1.Controls.Add(t);
-            inputs.Add(h1);
-            parent.Controls.Add(h1);
-            return h1;
+            host.Inner = t;
+            host.Controls.Add(t);
+            inputs.Add(host);
+            parent.Controls.Add(host);
+            return host;
         }
         Card MakeStatCard(Control parent, int x, int y, string title, string unit, out Label value, out Label unitLabel) {
             Card c = MakeCard(parent, x, y, 204, 84, false);
@@ -340,8 +340,8 @@ namespace OrderFolderWatcher {
         void LayoutVersionChip() {
             if (chipVersion != null) chipVersion.Location = new Point(Ui.P(WIN_W - 30 - 74), Ui.P(LOGIN_CLIENT_H - 14 - 26));
             if (chipVersion2 != null) {
-                int th2 = logCollapsed ? COLLAPSED_CLIENT_H : FULL_CLIENT_H;
-                chipVersion2.Location = new Point(Ui.P(WIN_W - 30 - 74), Ui.P(th2 - 14 - 26));
+                int mainClientH = logCollapsed ? COLLAPSED_CLIENT_H : FULL_CLIENT_H;
+                chipVersion2.Location = new Point(Ui.P(WIN_W - 30 - 74), Ui.P(mainClientH - 14 - 26));
             }
         }
         void ShowLoginPanel() {
@@ -694,14 +694,14 @@ namespace OrderFolderWatcher {
             try {
                 res = (HttpWebResponse)req.GetResponse();
             } catch (WebException wex) {
-                HttpWebResponse ex = wex.Response as HttpWebResponse;
-                if (ex != null) {
-                    using (StreamReader sr = new StreamReader(ex.GetResponseStream(), Encoding.UTF8)) resp = sr.ReadToEnd();
+                HttpWebResponse errorResponse = wex.Response as HttpWebResponse;
+                if (errorResponse != null) {
+                    using (StreamReader sr = new StreamReader(errorResponse.GetResponseStream(), Encoding.UTF8)) resp = sr.ReadToEnd();
                     string msg = "";
                     Dictionary<string, object> d = ParseJson(resp) as Dictionary<string, object>;
                     if (d != null) msg = Str(d, "message");
                     if (msg == "") msg = resp.Length > 200 ? resp.Substring(0, 200) : resp;
-                    throw new Exception("HTTP " + (int)ex.StatusCode + " " + msg);
+                    throw new Exception("HTTP " + (int)errorResponse.StatusCode + " " + msg);
                 }
                 throw new Exception("网络错误：" + wex.Message);
             }
@@ -1410,12 +1410,12 @@ namespace OrderFolderWatcher {
                 if (acc == "") { AppendLog("自检失败：config.json 未配置 " + (emailMode ? "email" : "phone")); AppendLog("===== 自检结束 ====="); return; }
                 CollectConfig(); SaveConfig();
                 if (token == "") {
-                    string cc = Str(config, "code");
-                    if (cc == "") throw new Exception("自检登录失败：未填写验证码，请先获取验证码并登录");
+                    string code = Str(config, "code");
+                    if (code == "") throw new Exception("自检登录失败：未填写验证码，请先获取验证码并登录");
                     AppendLog("自检：验证登录（" + acc + "）...");
                     Dictionary<string, object> body = new Dictionary<string, object>();
                     if (emailMode) body["email"] = acc; else body["phone"] = acc;
-                    body["code"] = cc;
+                    body["code"] = code;
                     body["role"] = "B";
                     Dictionary<string, object> d = Request("POST", "/api/auth/login", body, null) as Dictionary<string, object>;
                     if (d == null || !d.ContainsKey("token")) throw new Exception("自检登录失败：验证码错误或账号不可用");
