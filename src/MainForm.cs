@@ -864,8 +864,8 @@ namespace OrderFolderWatcher {
         /// </summary>
         static string PkgShort(Dictionary<string, object> o) {
             string inc = Str(o, "includes");
-            System.Text.RegularExpressions.Match m1 = Regex.Match(inc, @"底片\s*[×x张]?\s*(\d+)");
-            System.Text.RegularExpressions.Match m2 = Regex.Match(inc, @"精修\s*[×x张]?\s*(\d+)");
+            Match m1 = Regex.Match(inc, @"底片\s*[×x张]?\s*(\d+)");
+            Match m2 = Regex.Match(inc, @"精修\s*[×x张]?\s*(\d+)");
             if (m1.Success && m2.Success) return m1.Groups[1].Value + "+" + m2.Groups[1].Value;
             if (m2.Success) return "精修" + m2.Groups[1].Value;
             string name = Str(o, "packageItemName");
@@ -1032,8 +1032,7 @@ namespace OrderFolderWatcher {
                 // keeps the log from filling with one line per poll during the 5-minute block.
                 if (ex.Message == BLOCKED_MSG) { return; }
                 AppendLog("轮询出错：" + ex.Message);
-                string msgChk = ex.Message;
-                if (msgChk.Contains("访问被拒绝") || msgChk.Contains("denied")) {
+                if (ex.Message.Contains("访问被拒绝") || ex.Message.Contains("denied")) {
                     if (!warnedAccessDenied) { warnedAccessDenied = true; AppendLog("提示：存档目录写入被拒绝，若持续发生请检查安全软件（如火绒/360 勒索防护）是否拦截了本程序，或更换存档目录"); }
                 }
                 // Errors are classified only by substrings of the message, including the HTTP code
