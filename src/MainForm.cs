@@ -196,7 +196,7 @@ namespace OrderFolderWatcher {
             miThemeLogin.Click += (s, e) => { ToggleTheme(); };
             mnuLogin.Opening += (s, e) => { miThemeLogin.Text = theme.IsDark ? "皮肤主题（当前 深色 → 浅色）" : "皮肤主题（当前 浅色 → 深色）"; };
             mnuLogin.Items.Add(miThemeLogin);
-            mnuLogin.Items.Add("当前版本 V2.1.0（检查更新）", null, (s, e) => { CheckUpdate(); });
+            mnuLogin.Items.Add("当前版本 " + APP_VERSION + "（检查更新）", null, (s, e) => { CheckUpdate(); });
 
             // 右上角设置菜单
             mnuSettings = new ContextMenuStrip { Font = new Font("微软雅黑", 9F) };
@@ -213,7 +213,7 @@ namespace OrderFolderWatcher {
             mnuSettings.Items.Add("同步间隔（当前 " + PollInterval + " 秒）", null, (s, e) => { ShowPollDialog(); });
             mnuSettings.Items.Add(miAutoStart);
             mnuSettings.Items.Add(miTheme);
-            mnuSettings.Items.Add("当前版本 V2.1.0（检查更新）", null, (s, e) => { CheckUpdate(); });
+            mnuSettings.Items.Add("当前版本 " + APP_VERSION + "（检查更新）", null, (s, e) => { CheckUpdate(); });
             mnuSettings.Items.Add(new ToolStripSeparator());
             mnuSettings.Items.Add("退出登录", null, (s, e) => { Logout(); });
 
@@ -1356,8 +1356,7 @@ namespace OrderFolderWatcher {
                 dlg.MaximizeBox = false; dlg.MinimizeBox = false;
                 dlg.StartPosition = FormStartPosition.CenterParent;
                 dlg.AutoScaleMode = AutoScaleMode.None;
-                // LOG_TOP is reused here only as the dialog width.
-                dlg.ClientSize = new Size(Ui.P(LOG_TOP), Ui.P(140)); // 360×140
+                dlg.ClientSize = new Size(Ui.P(360), Ui.P(140));
                 dlg.BackColor = theme.Bg; dlg.ForeColor = theme.Ink;
                 Label lbl = new Label { Text = "关闭后程序仍会在后台同步订单。\r\n请选择操作：", Location = new Point(Ui.P(18), Ui.P(16)), AutoSize = true, ForeColor = theme.Ink };
                 // 最小化到托盘 → DialogResult.No
