@@ -105,7 +105,7 @@ namespace OrderFolderWatcher {
             }
         }
 
-        // ========================= native =========================
+        // ========================= 界面 =========================
 
         void BuildUI() {
             // At this point config is still empty, so this picks the default theme. LoadConfigToUI
@@ -268,7 +268,7 @@ namespace OrderFolderWatcher {
             }
         }
 
-        // ----- native 控件工厂方法 -----
+        // ----- 控件工厂方法 -----
         Label AddLabel(Control parent, string text, int x, int y, float size, bool muted, bool autoSize) {
             Label l = new Label { Text = text, Location = new Point(Ui.P(x), Ui.P(y)), AutoSize = autoSize, Font = new Font("微软雅黑", size), BackColor = Color.Transparent };
             if (muted) mutedLabels.Add(l); else inkLabels.Add(l);
